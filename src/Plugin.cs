@@ -540,6 +540,34 @@ namespace VarkaBunnyMod
         }
     }
 
+    /// <summary>
+    /// Moves the mouth and eyes of the body, shadow and view models from the player's voice. One
+    /// envelope and one blink clock serve all three, so they stay in step.
+    /// </summary>
+    internal sealed class VoiceFace
+    {
+        private readonly VarkaExpressions body = new VarkaExpressions(), shadow = new VarkaExpressions(), view = new VarkaExpressions();
+        private readonly VoiceEnvelope envelope = new VoiceEnvelope();
+        private float blinkClock;
+
+        internal void Frame(GameObject model, GameObject shadowModel, GameObject viewModel, GameNetcodeStuff.PlayerControllerB controller)
+        {
+            body.Bind(model);
+            shadow.Bind(shadowModel);
+            view.Bind(viewModel);
+            if (!body.Ready && !shadow.Ready && !view.Ready)
+                return;
+            Dissonance.VoicePlayerState state = controller ? controller.voicePlayerState : null;
+            envelope.Step(state != null && state.IsSpeaking, state != null ? state.Amplitude : 0f, Time.deltaTime);
+            // The eyes close for the last 0.15 s of every 4 s.
+            blinkClock = (blinkClock + Time.deltaTime) % 4f;
+            float blink = blinkClock >= 3.85f ? 1f : 0f;
+            body.Apply(envelope.Open, envelope.Round, blink);
+            shadow.Apply(envelope.Open, envelope.Round, blink);
+            view.Apply(envelope.Open, envelope.Round, blink);
+        }
+    }
+
     [BepInPlugin("calrizo.varkabunny", "Varka Bunny", "0.1.7")]
     [BepInDependency("meow.ModelReplacementAPI")]
     [BepInDependency("x753.More_Suits", BepInDependency.DependencyFlags.HardDependency)]
