@@ -130,13 +130,14 @@ namespace UnityEngine
         {
             get
             {
-                // Entries of the rotation matrix Ry * Rx * Rz: row 1 column 2 is -sin x.
-                float m12 = 2f * (y * z - w * x);
-                float ex = (float)Math.Asin(Mathf.Clamp(-m12, -1f, 1f)), ey, ez;
+                // Entries of the rotation matrix Ry * Rx * Rz, the order Euler builds.
+                // Row 1 is (cos x sin z, cos x cos z, -sin x); atan2 keeps x precise near +-90 degrees.
+                float m10 = 2f * (x * y + w * z), m11 = 1f - 2f * (x * x + z * z), m12 = 2f * (y * z - w * x);
+                float ex = (float)Math.Atan2(-m12, Math.Sqrt(m10 * m10 + m11 * m11)), ey, ez;
                 if (Mathf.Abs(m12) < 0.99999f)
                 {
                     ey = (float)Math.Atan2(2f * (x * z + w * y), 1f - 2f * (x * x + y * y));
-                    ez = (float)Math.Atan2(2f * (x * y + w * z), 1f - 2f * (x * x + z * z));
+                    ez = (float)Math.Atan2(m10, m11);
                 }
                 else
                 {
