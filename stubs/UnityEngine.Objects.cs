@@ -140,7 +140,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>(components.OfType<T>());
-            foreach (Transform child in transform.children.ToArray())
+            foreach (Transform child in transform.children)
                 found.AddRange(child.gameObject.GetComponentsInChildren<T>(includeInactive));
             return found.ToArray();
         }
