@@ -73,7 +73,7 @@ namespace UnityEngine
         {
             direction /= direction.magnitude;
             int count = 0;
-            foreach (Collider collider in GameObject.scene.SelectMany(g => g.components.OfType<Collider>()).ToArray())
+            foreach (Collider collider in GameObject.scene.SelectMany(g => g.components.OfType<Collider>()))
             {
                 if (count == results.Length)
                     break;
