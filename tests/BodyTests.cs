@@ -46,7 +46,7 @@ namespace VarkaBunny.Tests
             using (var rig = new Rig())
             {
                 SkinnedMeshRenderer face = rig.Renderer("Body");
-                int mouth = face.sharedMesh.GetBlendShapeIndex("Mouth_A01");
+                int mouth = face.sharedMesh.GetBlendShapeIndex("Mouth_A01"), left = face.sharedMesh.GetBlendShapeIndex("Eye_WinkA_L");
                 rig.Voice.IsSpeaking = true;
                 rig.Voice.Amplitude = 0.06f;
                 rig.Frames(30);
@@ -57,9 +57,9 @@ namespace VarkaBunny.Tests
                 // 4.5 s in all: one blink, then open eyes again.
                 float closed = 0f;
                 for (int frame = 0; frame < 180; frame++, rig.Frames(1))
-                    closed = Math.Max(closed, face.GetBlendShapeWeight(face.sharedMesh.GetBlendShapeIndex("Eye_WinkA_L")));
+                    closed = Math.Max(closed, face.GetBlendShapeWeight(left));
                 Assert.Equal(100f, closed);
-                Assert.Equal(0f, face.GetBlendShapeWeight(face.sharedMesh.GetBlendShapeIndex("Eye_WinkA_L")));
+                Assert.Equal(0f, face.GetBlendShapeWeight(left));
                 Assert.Equal(0f, face.GetBlendShapeWeight(face.sharedMesh.GetBlendShapeIndex("Eye_WinkA_R")));
             }
         }
