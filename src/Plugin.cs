@@ -481,8 +481,8 @@ namespace VarkaBunnyMod
                 // follow the mesh's submesh order.
                 if (mesh.subMeshCount == 8 && (mesh.blendShapeCount >= 40 || meshName == "Body" || Clean(renderer.name) == "Body"))
                 {
-                    renderer.sharedMaterials = new[] { materials[0], materials[NativeEar], materials[0], materials[0],
-                        materials[6], materials[1], materials[1], materials[1] };
+                    renderer.sharedMaterials = new[] { materials[Hair], materials[NativeEar], materials[Hair], materials[Hair],
+                        materials[Eyes], materials[Face], materials[Face], materials[Face] };
                     changed++;
                     continue;
                 }
