@@ -12,7 +12,7 @@ namespace VarkaBunnyMod
         private Transform joint;
         private Transform hip;
         private Vector3 previous;
-        private Vector3 previousRate;
+        private Vector3 previousVelocity;
         private Vector3 angles;
         private Vector3 speed;
         private Quaternion rest;
@@ -26,7 +26,7 @@ namespace VarkaBunnyMod
             {
                 model = next;
                 joint = hip = null;
-                angles = speed = previousRate = Vector3.zero;
+                angles = speed = previousVelocity = Vector3.zero;
                 if (!next)
                     return;
                 foreach (Transform candidate in next.GetComponentsInChildren<Transform>(true))
@@ -60,32 +60,32 @@ namespace VarkaBunnyMod
             {
                 // More than 0.6 m in one frame (0.36 squared) returns the tail to rest and
                 // restarts measuring from here.
-                angles = speed = previousRate = Vector3.zero;
+                angles = speed = previousVelocity = Vector3.zero;
                 joint.localRotation = rest;
                 previous = position;
                 previousRot = rotation;
                 return;
             }
-            Vector3 velocityRate = delta / dt;
+            Vector3 velocity = delta / dt;
             // Hip-local acceleration from the change in velocity; 0.02 m moved in a 0.02 s frame
             // is 1 m/s.
-            Vector3 local = hip.InverseTransformDirection((velocityRate - previousRate) / dt);
-            Vector3 ePrevious = (Quaternion.Inverse(previousRot) * rotation).eulerAngles;
+            Vector3 acceleration = hip.InverseTransformDirection((velocity - previousVelocity) / dt);
+            Vector3 turnRate = (Quaternion.Inverse(previousRot) * rotation).eulerAngles;
             // DeltaAngle maps each angle into -180..180, so 350 becomes -10 before it becomes
             // degrees per second.
-            ePrevious = new Vector3(Mathf.DeltaAngle(0f, ePrevious.x), Mathf.DeltaAngle(0f, ePrevious.y), Mathf.DeltaAngle(0f, ePrevious.z)) / dt;
+            turnRate = new Vector3(Mathf.DeltaAngle(0f, turnRate.x), Mathf.DeltaAngle(0f, turnRate.y), Mathf.DeltaAngle(0f, turnRate.z)) / dt;
             // Pitch follows vertical and forward acceleration, yaw sideways acceleration, each
             // countered by turn rate and capped at 24 and 22 degrees; roll stays zero.
             Vector3 target = new Vector3(
-                Mathf.Clamp(local.y * 0.31f - local.z * 0.19f - ePrevious.x * 0.038f, -24f, 24f),
-                Mathf.Clamp(local.x * 0.37f - ePrevious.y * 0.048f, -22f, 22f),
+                Mathf.Clamp(acceleration.y * 0.31f - acceleration.z * 0.19f - turnRate.x * 0.038f, -24f, 24f),
+                Mathf.Clamp(acceleration.x * 0.37f - turnRate.y * 0.048f, -22f, 22f),
                 0f);
             // Smooth time 0.078 s, at most 340 degrees per second; speed carries between frames.
             angles = Vector3.SmoothDamp(angles, target, ref speed, 0.078f, 340f, dt);
             joint.localRotation = rest * Quaternion.Euler(angles);
             previous = position;
             previousRot = rotation;
-            previousRate = velocityRate;
+            previousVelocity = velocity;
         }
     }
 
@@ -732,13 +732,13 @@ namespace VarkaBunnyMod
                 return;
             }
             Vector3 speed = delta / dt;
-            Vector3 rate = head.InverseTransformDirection((speed - oldSpeed) / dt);
-            Vector3 previousEuler = (Quaternion.Inverse(oldRot) * rotation).eulerAngles;
-            previousEuler = new Vector3(Mathf.DeltaAngle(0f, previousEuler.x), Mathf.DeltaAngle(0f, previousEuler.y), Mathf.DeltaAngle(0f, previousEuler.z)) / dt;
+            Vector3 acceleration = head.InverseTransformDirection((speed - oldSpeed) / dt);
+            Vector3 turnRate = (Quaternion.Inverse(oldRot) * rotation).eulerAngles;
+            turnRate = new Vector3(Mathf.DeltaAngle(0f, turnRate.x), Mathf.DeltaAngle(0f, turnRate.y), Mathf.DeltaAngle(0f, turnRate.z)) / dt;
             Vector3 target = new Vector3(
-                Mathf.Clamp(-rate.z * 0.38f - previousEuler.x * 0.044f, -21f, 21f),
-                Mathf.Clamp(-previousEuler.y * 0.037f, -14f, 14f),
-                Mathf.Clamp(rate.x * 0.37f - previousEuler.z * 0.043f, -21f, 21f));
+                Mathf.Clamp(-acceleration.z * 0.38f - turnRate.x * 0.044f, -21f, 21f),
+                Mathf.Clamp(-turnRate.y * 0.037f, -14f, 14f),
+                Mathf.Clamp(acceleration.x * 0.37f - turnRate.z * 0.043f, -21f, 21f));
             // Spring with stiffness 114 and damping exp(-11·dt), velocity updated before position.
             // At dt 0.016 velocity gains 1.82 times the error and keeps 84 percent.
             velocity += (target - swing) * (114f * dt);
