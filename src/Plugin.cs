@@ -200,7 +200,7 @@ namespace VarkaBunnyMod
     {
         private GameObject root;
         private SkinnedMeshRenderer face;
-        private int mouthDefault = -1, mouthOpen = -1, mouthRound = -1, eyeDefault = -1, blinkLeft = -1, blinkRight = -1, both = -1;
+        private int mouthDefault = -1, mouthOpen = -1, mouthRound = -1, eyeDefault = -1, blinkLeft = -1, blinkRight = -1, blinkBoth = -1;
         private float baseMouth, baseEye;
 
         /// <summary>
@@ -232,7 +232,7 @@ namespace VarkaBunnyMod
                 mouthOpen = mouth;
                 blinkLeft = left;
                 blinkRight = right;
-                this.both = both;
+                blinkBoth = both;
                 mouthDefault = Shape(mesh, "Mouth_Default");
                 mouthRound = Shape(mesh, "Mouth_O01", "Mouth_Open01", "Mouth_O");
                 // When the round lookup lands on the open shape it is dropped, so one shape isn't
@@ -280,7 +280,7 @@ namespace VarkaBunnyMod
             if (eyeDefault >= 0) face.SetBlendShapeWeight(eyeDefault, (1f - closed) * baseEye);
             // Single-eye shapes win; the both-eye shape is used only when either side is missing.
             if (blinkLeft >= 0 && blinkRight >= 0) { face.SetBlendShapeWeight(blinkLeft, closed * 100f); face.SetBlendShapeWeight(blinkRight, closed * 100f); }
-            else if (both >= 0) face.SetBlendShapeWeight(both, closed * 100f);
+            else if (blinkBoth >= 0) face.SetBlendShapeWeight(blinkBoth, closed * 100f);
         }
     }
 
