@@ -127,7 +127,7 @@ namespace VarkaBunnyMod
             if (soles.Length != 4 || !TryDeck(contact, player, model.transform, out float floor))
                 return 0f;
 
-            // The measured understand pivot and mesh origin are on the same XZ
+            // The measured pivot and mesh origin are on the same XZ
             // line, so a pure Y translation preserves yaw, lean and breathing.
             float gap = float.PositiveInfinity;
             foreach (Transform sole in soles)
